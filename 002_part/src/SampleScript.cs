@@ -1,0 +1,16 @@
+using UnityEngine;
+
+public class SampleScript : MonoBehaviour
+{
+    EuclidModel EuclidModel { get; set; }
+    void Start()
+    {
+        // GetComponent returns null if absent, making Update throw.
+        EuclidModel = GetComponent<EuclidModel>();
+    }
+    void Update()
+    {
+        // Rotate is per frame, not per second, so speed tracks frame rate.
+        EuclidModel.configure.RootJoint.Rotate(new Vector3(1,0,0), 2);
+    }
+}
