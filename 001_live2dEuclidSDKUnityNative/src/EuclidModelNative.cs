@@ -647,10 +647,10 @@ namespace live2d.Euclid.SDKUnity.Native
 			for (int i = 0, n = _euclidMeshList.Count; i < n; ++i) {
 				var mesh = _euclidMeshList[i];
 				var status = mesh.status;
-				if (status == EuclidMesh.MeshStatus.None)
+				if (status == EuclidMesh.MeshStatus.Discard)
 					continue;
 				// An UpdateOnly mesh is refreshed only if its index was flagged in the first pass.
-				// Otherwise it is skipped like None.
+				// Otherwise it is skipped like Discard.
 				if (status == EuclidMesh.MeshStatus.UpdateOnly) {
 					if (!hasEnableMaskedMesh [mesh.MeshIndex])
 						continue;
@@ -766,7 +766,7 @@ namespace live2d.Euclid.SDKUnity.Native
 			for (int i = 0; i < numParameters; ++i) {
 				var bytes = new byte[NativeInterface.ecdGetParameterNameLength(InternalModelId, i)];
 				float minimum, maximum, initial;
-				NativeInterface.ecdGetParameterInfo(InternalModelId, i, bytes, out minimum, out maximum, out initial);
+				NativeInterface.ecdGetParameterInfo(InternalModelId, i, bytes, out initial, out minimum, out maximum);
 				resultParameters[i] = new ParameterInfo(NativeInterface.GetString(bytes), minimum, maximum, initial);
 			}
 			return resultParameters;

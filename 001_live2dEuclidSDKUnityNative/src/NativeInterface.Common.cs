@@ -30,6 +30,18 @@ internal static partial class NativeInterface
 
 
 	/// <summary>
+	/// The zero-terminated bytes of str, as GetNTBSCount and GetNTBS describe them.
+	/// </summary>
+	public static unsafe byte[] GetBytes(string str)
+	{
+		byte[] bytes = new byte[GetNTBSCount(str)];
+		fixed (byte * bytesp = bytes)
+			GetNTBS(str, bytesp, bytes.Length);
+		return bytes;
+	}
+
+
+	/// <summary>
 	/// Decodes exactly byteCount bytes. Pass the length without any trailing zero, or a '\0'
 	/// character ends up in the string.
 	/// </summary>

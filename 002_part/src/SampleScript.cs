@@ -1,4 +1,5 @@
 using UnityEngine;
+using live2d.Euclid.SDKUnity.Native;
 
 public class SampleScript : MonoBehaviour
 {
