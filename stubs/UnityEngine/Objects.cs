@@ -206,7 +206,6 @@ namespace UnityEngine
 		internal Dictionary<int, object> values = new Dictionary<int, object>();
 		public void SetFloat(int nameID, float value) { values[nameID] = value; }
 		public void SetColor(int nameID, Color value) { values[nameID] = value; }
-		public float GetFloat(string name) { object v; return values.TryGetValue(Shader.PropertyToID(name), out v) ? (float)v : 0; }
 		public Color GetColor(string name) { object v; return values.TryGetValue(Shader.PropertyToID(name), out v) ? (Color)v : default(Color); }
 	}
 
