@@ -164,8 +164,8 @@ public class EuclidModelTests
 	[Fact]
 	public void AMaskCountsOnlyWhileItsPartIsVisibleOrUpdateOnlyAndOverlaps()
 	{
-		GameObject model = Start(Textures + Square("Far", Face, x: 5, y: 5, size: 1) + Square("Off", Face, "1 10 1 0 0 0.5 -")
-			+ Square("Faint", Face, "1 10 0 1 0 0.5 -") + Square("ByFar", Eye, "1 20 1 1 0 0.5 Far") + Square("ByOff", Eye, "1 20 1 1 0 0.5 Off")
+		GameObject model = Start(Textures + "parameter Show 0 1 1\n" + Square("Far", Face, x: 5, y: 5, size: 1) + Square("Off", Face, "1 10 1 0 0 0.5 -")
+			+ Square("Faint", Face, "1 10 0 Show 0 0.5 -") + Square("ByFar", Eye, "1 20 1 1 0 0.5 Far") + Square("ByOff", Eye, "1 20 1 1 0 0.5 Off")
 			+ Square("ByFaint", Eye, "1 20 1 1 0 0.5 Faint"), clip: true);
 		Program.RunFrame(model);
 
@@ -178,6 +178,12 @@ public class EuclidModelTests
 		Assert.False(Renderer(model, "Faint").enabled);
 		Assert.True(Renderer(model, "Mask:Faint of ByFaint").enabled);
 		Assert.True(Renderer(model, "ByFaint").enabled);
+
+		// Once native stops drawing the transparent part, it no longer masks.
+		model.GetComponent<EuclidModel>().SetParameterValue("Show", 0);
+		Program.RunFrame(model);
+		Assert.False(Renderer(model, "Mask:Faint of ByFaint").enabled);
+		Assert.False(Renderer(model, "ByFaint").enabled);
 		UnityEngine.Object.DestroyImmediate(model);
 	}
 

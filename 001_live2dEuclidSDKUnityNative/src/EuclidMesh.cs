@@ -246,6 +246,7 @@ namespace live2d.Euclid.SDKUnity.Native
             baseMeshObject.name = "BaseMask:" + _mesh.name;
             _stencilBaseMeshRenderer = baseMeshObject.GetComponent<MeshRenderer>();
             _stencilBaseMeshRenderer.SetPropertyBlock(propBlock);
+            _stencilBaseMeshRenderer.sortingOrder = _meshRenderer.sortingOrder - 2;
 
             for (int i = 0; i < numStencil; ++i)
             {
@@ -262,6 +263,7 @@ namespace live2d.Euclid.SDKUnity.Native
 
                 MeshRenderer renderer = stencilMeshObject.GetComponent<MeshRenderer>();
                 renderer.SetPropertyBlock(propBlock);
+                renderer.sortingOrder = _meshRenderer.sortingOrder - 1;
                 _stencilList.Add(new StencilInfo(renderer, mesh));
             }
         }
@@ -426,13 +428,13 @@ namespace live2d.Euclid.SDKUnity.Native
         }
 
         /// <summary>
-        /// UpdateOnly counts as not enabled, so disabling from UpdateOnly returns early while
-        /// enabling from it proceeds. Disabling also hides the base mask and all mask renderers;
+        /// Returns early only when status is already Enabled or Discard as asked, so UpdateOnly
+        /// proceeds either way. Disabling also hides the base mask and all mask renderers;
         /// enabling leaves them to EnableStencilRenderer.
         /// </summary>
         private void EnableRenderer(bool enable)
         {
-            if((MeshStatus.Enabled == status) == enable) // already what you want
+            if(((enable) ? MeshStatus.Enabled : MeshStatus.Discard) == status) // already what you want
             {
                 return;
             }

@@ -635,7 +635,7 @@ namespace live2d.Euclid.SDKUnity.Native
 
 			// First pass: clears the flags, refreshes each mesh's visibility, and lets each
 			// enabled mesh write into the flag array.
-			for (int i = 0, n = _euclidMeshList.Count; i < n; ++i) { hasEnableMaskedMesh [i] = false; }
+			for (int i = 0, n = hasEnableMaskedMesh.Length; i < n; ++i) { hasEnableMaskedMesh [i] = false; }
 			for (int i = 0, n = _euclidMeshList.Count; i < n; ++i) {
 				var mesh = _euclidMeshList[i];
 				mesh.UpdateShowing();
@@ -776,7 +776,7 @@ namespace live2d.Euclid.SDKUnity.Native
 		#region Dispose methods
 		/// <summary>
 		/// The disposed flag makes a second call, such as the finaliser after an explicit Dispose,
-		/// do nothing. The worker is signalled to stop before the native model is released.
+		/// do nothing. The worker is stopped and joined before the native model is released.
 		/// </summary>
 		void Dispose(bool disposing) {
 			if (disposed)
@@ -787,15 +787,12 @@ namespace live2d.Euclid.SDKUnity.Native
 			if (workerThread != null) {
 				terminateWorker = true;
 				workerGoAhead.Set();
+				// Waits for the worker to leave its loop, so no native update runs after the release.
+				workerThread.Join();
 			}
 
 			// terminate nativeModel
 			NativeInterface.ecdRelease(InternalModelId);
-
-			if (workerThread != null) {
-				// Waits for the worker to leave its loop after the release.
-				workerThread.Join();
-			}
 		}
 
 		public void Dispose() {

@@ -7,7 +7,8 @@
  *   bone NAME MODE TARGETJOINT             MODE: 0 physics, 1 animation, 2 static
  *   texture RESOURCEGUID FILENAME
  *   artmesh ID RESOURCEGUID BLEND ORDER OPACITY DRAW DEPTH THRESHOLD MASKS
- *       BLEND: 0 none, 1 normal, 2 add, 3 multiply, 4 screen; DRAW: 1 drawn, 0 not;
+ *       BLEND: 0 none, 1 normal, 2 add, 3 multiply, 4 screen; DRAW: 1 drawn, 0 not, or a
+ *       parameter's name: drawn while its value is above 0;
  *       MASKS: ids of the art meshes that mask this one, comma separated, or -
  *   positions X Y X Y ...                  of the art mesh above
  *   uvs U V U V ...
@@ -16,6 +17,7 @@
  * ecdSetAnimationBoneTransform, the quaternion applied to (x, y, 0), keeping x and y.
  * Names are returned without a terminating zero; names passed in are zero-terminated.
  */
+#include <ctype.h>
 #include <math.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -33,7 +35,7 @@ typedef struct { char name[NAME_SIZE]; float minimum, maximum, initial; } Parame
 typedef struct { char name[NAME_SIZE]; int mode; char target[NAME_SIZE]; } Bone;
 typedef struct { char guid[NAME_SIZE]; char fileName[NAME_SIZE]; } TextureRef;
 typedef struct {
-	char id[NAME_SIZE], guid[NAME_SIZE];
+	char id[NAME_SIZE], guid[NAME_SIZE], drawParameter[NAME_SIZE];
 	int blend, order, draw, maskCount;
 	float opacity, depth, threshold;
 	char masks[MAX_MASKS][NAME_SIZE];
@@ -159,7 +161,9 @@ void *ecdCreateBody(const unsigned char *buffer, int length)
 			last->blend = atoi(NEXT);
 			last->order = atoi(NEXT);
 			last->opacity = strtof(NEXT, NULL);
-			last->draw = atoi(NEXT);
+			char *draw = NEXT;
+			last->draw = atoi(draw);
+			if (isalpha((unsigned char)*draw)) copyName(last->drawParameter, draw);
 			last->depth = strtof(NEXT, NULL);
 			last->threshold = strtof(NEXT, NULL);
 			char *maskSave = NULL;
@@ -272,7 +276,14 @@ void ecdGetArtmeshInfo(int id, int index, unsigned char *idName, unsigned char *
 }
 
 int ecdGetArtmeshSortingOrder(int id, int index) { ArtMesh *am = mesh(id, index); return am ? am->order : 0; }
-int ecdGetArtmeshNeedToDraw(int id, int index) { ArtMesh *am = mesh(id, index); return am ? am->draw : 0; }
+static int parameterIndex(Model *m, const char *name);
+int ecdGetArtmeshNeedToDraw(int id, int index)
+{
+	ArtMesh *am = mesh(id, index);
+	if (!am || !am->drawParameter[0]) return am ? am->draw : 0;
+	int i = parameterIndex(model(id), am->drawParameter);
+	return i >= 0 && model(id)->values[i] > 0;
+}
 float ecdGetArtmeshOpacity(int id, int index) { ArtMesh *am = mesh(id, index); return am ? am->opacity : 0; }
 float ecdGetArtmeshDepth(int id, int index) { ArtMesh *am = mesh(id, index); return am ? am->depth : 0; }
 int ecdGetArtmeshBlendMode(int id, int index) { ArtMesh *am = mesh(id, index); return am ? am->blend : 0; }
