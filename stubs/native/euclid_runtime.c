@@ -276,13 +276,12 @@ void ecdGetArtmeshInfo(int id, int index, unsigned char *idName, unsigned char *
 }
 
 int ecdGetArtmeshSortingOrder(int id, int index) { ArtMesh *am = mesh(id, index); return am ? am->order : 0; }
-static int parameterIndex(Model *m, const char *name);
+float ecdGetParameterValue(int id, const char *name);
 int ecdGetArtmeshNeedToDraw(int id, int index)
 {
 	ArtMesh *am = mesh(id, index);
-	if (!am || !am->drawParameter[0]) return am ? am->draw : 0;
-	int i = parameterIndex(model(id), am->drawParameter);
-	return i >= 0 && model(id)->values[i] > 0;
+	if (!am) return 0;
+	return am->drawParameter[0] ? ecdGetParameterValue(id, am->drawParameter) > 0 : am->draw;
 }
 float ecdGetArtmeshOpacity(int id, int index) { ArtMesh *am = mesh(id, index); return am ? am->opacity : 0; }
 float ecdGetArtmeshDepth(int id, int index) { ArtMesh *am = mesh(id, index); return am ? am->depth : 0; }
