@@ -101,9 +101,9 @@ namespace live2d.Euclid.SDKUnity.Native
 			if (nextThreading && workerThread == null) {
 				ensureThreading ();
 			} else if (threading) {
-				// The worker reads ocupiteClock rather than clock, so it sees this snapshot and
+				// The worker reads clockSnapshot rather than clock, so it sees this snapshot and
 				// not values that Update writes later.
-				this.ocupiteClock = this.clock;
+				this.clockSnapshot = this.clock;
 
 				ApplyPendingParameterValues ();
 				ApplyPendingBoneValues ();
@@ -441,7 +441,7 @@ namespace live2d.Euclid.SDKUnity.Native
 			SetModelMatrix(_parentTransform);
 			SetRootJointMatrix (configure.rootOffset, configure.rootRotation, false);
 
-			NativeInterface.ecdSetPhysicsElapsedTime (InternalModelId, ocupiteClock.deltaTime);
+			NativeInterface.ecdSetPhysicsElapsedTime (InternalModelId, clockSnapshot.deltaTime);
 			NativeInterface.ecdUpdateInformation3D(InternalModelId);
 		}
 
@@ -563,11 +563,11 @@ namespace live2d.Euclid.SDKUnity.Native
 			public float deltaTime;
 		}
 		/// <summary>
-		/// clock is written every Update, while ocupiteClock is the copy a native update actually
+		/// clock is written every Update, while clockSnapshot is the copy a native update actually
 		/// consumes. Threaded mode refreshes the copy only in wakeUpdateThread.
 		/// </summary>
 		ClockData clock;
-		ClockData ocupiteClock;
+		ClockData clockSnapshot;
 		public void Update()
 		{
 			// Milliseconds, truncated: Time.time 1.2345 gives 1234.5, which is stored as 1234.
@@ -576,7 +576,7 @@ namespace live2d.Euclid.SDKUnity.Native
 			// In threaded mode nothing else happens here. Bones and the native update run later,
 			// from wakeUpdateThread and the worker.
 			if (!threading) {
-				ocupiteClock = clock;
+				clockSnapshot = clock;
 				_updateBones ();
 				_update ();
 			}
@@ -591,7 +591,7 @@ namespace live2d.Euclid.SDKUnity.Native
 			// state
 			_stopwatchUpdate.Start();
 
-			NativeInterface.ecdSetClock(ocupiteClock.time);
+			NativeInterface.ecdSetClock(clockSnapshot.time);
 			NativeInterface.ecdUpdate (InternalModelId);
 
 			_stopwatchUpdate.Stop();
