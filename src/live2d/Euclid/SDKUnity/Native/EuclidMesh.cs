@@ -337,8 +337,7 @@ namespace live2d.Euclid.SDKUnity.Native
                 conf.upperBound *= -1;
                 distance *= -1;
             }
-            EuclidModelConfig.DistanceMap.Method method = conf.method;
-            if(method == EuclidModelConfig.DistanceMap.Method.Square)
+            if(conf.method == EuclidModelConfig.DistanceMap.Method.Square)
             {
                 distance *= distance;
             }

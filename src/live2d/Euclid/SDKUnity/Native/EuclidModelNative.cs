@@ -378,7 +378,7 @@ namespace live2d.Euclid.SDKUnity.Native
 				// Each byte buffer is sized by the length the native side reports for that name
 				// before the name is fetched.
 				byte[] outBoneName = new byte[NativeInterface.ecdGetBoneNameLength(InternalModelId, i)];
-				int outUpdateMode = -1;
+				int outUpdateMode = (int)TargetFBXBone.BoneUpdateMode.NotIntialized;
 				NativeInterface.ecdGetBoneState(InternalModelId, i, outBoneName, ref outUpdateMode);
 				string boneName = NativeInterface.GetString (outBoneName);
 
@@ -387,8 +387,8 @@ namespace live2d.Euclid.SDKUnity.Native
 				string targetBoneName = NativeInterface.GetString (outTargetBoneName);
 
 
-				// Only bones in Animation mode are tracked. outUpdateMode starts at -1, which
-				// matches NotIntialized if the native call leaves it unset.
+				// Only bones in Animation mode are tracked. outUpdateMode starts at NotIntialized,
+				// which stays if the native call leaves it unset.
 				switch (outUpdateMode) {
 				case (int)TargetFBXBone.BoneUpdateMode.Animation:
 					_targetFBXBoneList.Add (new TargetFBXBone (i, TargetFBXBone.BoneUpdateMode.Animation,
