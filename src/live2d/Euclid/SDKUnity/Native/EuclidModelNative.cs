@@ -410,7 +410,7 @@ namespace live2d.Euclid.SDKUnity.Native
 		/// </summary>
 		void _updateBones()
 		{
-			Transform firstmatrixTransform = configure.rootOffset;
+			Transform rootOffset = configure.rootOffset;
 			for (int i = 0, n = _targetFBXBoneList.Count; i < n; i++)
 			{
 				var targetBone = _targetFBXBoneList [i];
@@ -418,11 +418,11 @@ namespace live2d.Euclid.SDKUnity.Native
 				case TargetFBXBone.BoneUpdateMode.Physics:
 					break;
 				case TargetFBXBone.BoneUpdateMode.Animation:
-					if (firstmatrixTransform != null) {
-						Vector3 position = firstmatrixTransform.position;
+					if (rootOffset != null) {
+						Vector3 position = rootOffset.position;
 						// Removes the root joint's rotation as captured at init. If rootOffset
 						// still has that rotation, identity is sent.
-						Quaternion rotation = firstmatrixTransform.rotation * Quaternion.Inverse (targetBone.InitialRotation);
+						Quaternion rotation = rootOffset.rotation * Quaternion.Inverse (targetBone.InitialRotation);
 
 						NativeInterface.ecdSetAnimationBoneTransform (
 							InternalModelId, targetBone.Id,
