@@ -1,5 +1,5 @@
-// Each job of the plug-in, started as the example starts it (Program.CreateModel, then Start and
-// frames through SendMessage), on small models written here; then the rules the jobs rest on.
+// Each use of the plug-in, started as the example starts it (Program.CreateModel, then Start and
+// frames through SendMessage), on small models written here; then the rules those uses rest on.
 using System;
 using System.IO;
 using System.Linq;
